@@ -14,7 +14,6 @@ using System.Windows.Input;
 using System.Windows.Forms;
 using NAudio.Wave;
 using NAudio.Vorbis;
-using Microsoft.Runtime.CompilerServices;
 
 namespace MitaTec
 {

@@ -9,6 +9,7 @@ using System.Net;
 
 
 using CSWebDownloader;
+using DownloadProgressChangedEventArgs = CSWebDownloader.DownloadProgressChangedEventArgs;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using NAudio.Vorbis;
