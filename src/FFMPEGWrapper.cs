@@ -52,7 +52,14 @@ namespace MitaTec
             cToken?.Register(() =>
             {
                 processCompletion.TrySetCanceled();
-                ffmpegProcess.Kill();
+                try
+                {
+                    ffmpegProcess.Kill();
+                }
+                catch (InvalidOperationException)
+                {
+                    // The process has already exited, or has not been started yet.
+                }
             });
             cToken?.ThrowIfCancellationRequested();
 

@@ -648,7 +648,7 @@ namespace MitaTec
                     // For an unfinished track, both token sources and the download are cancelled.
                     // Any failure is only logged, so the entry is still removed.
                     track.cTokenSource.Cancel();
-                    track.cTokenSource1.Cancel();
+                    track.cTokenSource1?.Cancel();
                     track.CancelDownload();
                 }
                 catch (Exception exc)
@@ -713,7 +713,7 @@ namespace MitaTec
                 try
                 {
                     track.cTokenSource.Cancel();
-                    track.cTokenSource1.Cancel();
+                    track.cTokenSource1?.Cancel();
                     track.CancelDownload();
                 }
                 catch (Exception exc)
@@ -1011,12 +1011,15 @@ namespace MitaTec
         {
             if (this.mainOutputStream != null)
             {
-                // Marks the next ValueChanged as coming from this timer rather than the user, so
-                // Slider_ValueChanged does not seek back to the position it just read.
-                timerUpdate = true;
                 if (!dragStarted)
                 {
+                    // Marks the ValueChanged this assignment raises as coming from this timer
+                    // rather than the user, so Slider_ValueChanged does not seek back to the
+                    // position it just read. An unchanged value raises none, so the flag is
+                    // cleared here.
+                    timerUpdate = true;
                     uiPB.Value = mainOutputStream.CurrentTime.TotalSeconds;
+                    timerUpdate = false;
                     var s = mainOutputStream.CurrentTime.ToString();
                     // TimeSpan.ToString gives "hh:mm:ss" with ".fffffff" only when there are
                     // fractional ticks. A dot before index 6 would fall inside the hour part, so
@@ -1277,8 +1280,7 @@ namespace MitaTec
         private void Slider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             // A seek happens only for direct clicks on the track bar. During a drag the seek waits
-            // for DragCompleted, and timer updates are ignored. The flag is cleared after every
-            // change, so it suppresses one event only.
+            // for DragCompleted, and timer updates are ignored.
             if (!dragStarted && !timerUpdate)
             {
                 ChangeAudioPosition(e.NewValue);

@@ -52,10 +52,13 @@ namespace MitaTec
             }
             catch (Exception e)
             {
-                StreamWriter log = new StreamWriter("SetLog.txt", true);
-                log.WriteLine(e.InnerException.Message);
-                log.WriteLine(e.InnerException.StackTrace);
-                log.Close();
+                // Logged, then thrown on: without the markup there are no controls to fill.
+                using (StreamWriter log = new StreamWriter("SetLog.txt", true))
+                {
+                    log.WriteLine((e.InnerException ?? e).Message);
+                    log.WriteLine((e.InnerException ?? e).StackTrace);
+                }
+                throw;
             }
             // Set only after InitializeComponent, because the control assignments below are what
             // fire SelectionChanged and TextChanged.
@@ -102,16 +105,16 @@ namespace MitaTec
             btn_Apply.IsEnabled = true;
             btn_Apply1.IsEnabled = true;
 
-            // Proxy mode and authentication go to the static fields right away, even before Apply,
-            // so enabling stays consistent with the current choices.
-            proxy = chb_proxy.IsChecked == true;
-            systemProxy = rb_systemProxy.IsChecked == true;
+            // Proxy mode and authentication are read from the controls, so enabling stays
+            // consistent with the current choices; the static fields change only on Apply.
+            bool proxy = chb_proxy.IsChecked == true;
+            bool systemProxy = rb_systemProxy.IsChecked == true;
             rb_systemProxy.IsEnabled = proxy;
             rb_localProxy.IsEnabled = proxy;
             tb_server.IsEnabled = proxy && !systemProxy;
             tb_port.IsEnabled = proxy && !systemProxy;
             chb_Authentication.IsEnabled = proxy;
-            authentication = chb_Authentication.IsChecked == true;
+            bool authentication = chb_Authentication.IsChecked == true;
             tb_login.IsEnabled = proxy && authentication;
             tb_password.IsEnabled = proxy && authentication;
             // Only fills from the system proxy while both boxes are empty and neither has focus,
@@ -121,6 +124,7 @@ namespace MitaTec
                 Uri uri = new Uri("http://www.youtube.com/");
                 IWebProxy iwp = WebRequest.DefaultWebProxy;
                 Uri proxyUri = iwp.GetProxy(uri);
+                string server, port;
                 // GetProxy returns the target address itself when no proxy applies, so equality
                 // means a direct connection and leaves server and port empty.
                 if (proxyUri.Equals(uri))
@@ -147,9 +151,9 @@ namespace MitaTec
             FolderBrowserDialog fbd = new FolderBrowserDialog();
             // Opens at the current folder if it still exists, otherwise at the user's Music
             // folder.
-            if (Directory.Exists(directory))
+            if (Directory.Exists(tb_directory.Text))
             {
-                fbd.SelectedPath = directory;
+                fbd.SelectedPath = tb_directory.Text;
             }
             else
             {
@@ -161,8 +165,8 @@ namespace MitaTec
             DialogResult res = fbd.ShowDialog();
             if (res == System.Windows.Forms.DialogResult.OK)
             {
-                directory = fbd.SelectedPath;
-                tb_directory.Text = directory;
+                // Apply copies the box into the static field.
+                tb_directory.Text = fbd.SelectedPath;
                 // tb_directory is read-only and has no change handler, so the change is reported
                 // here to enable Apply.
                 onSettingChanged(sender, args);

@@ -344,6 +344,8 @@ namespace MitaTec
             }
             
             TimeSpan ts = reader.TotalTime;
+            // Closes the file, so that it can be deleted or converted again.
+            reader.Dispose();
             String text = ts.ToString();
             // Cuts off fractional seconds: "00:03:25.1234567" becomes "00:03:25". A '.' before
             // index 6 is either absent (-1) or the day separator in "1.02:00:00", and the whole

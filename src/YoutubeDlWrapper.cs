@@ -41,6 +41,21 @@ namespace MitaTec
             return Regex.Replace(escaped, @"(\\+)$", "$1$1");
         }
 
+        /// <summary>
+        /// Kills the process on cancellation. Kill throws when the process has already exited or
+        /// has not been started yet, and there is nothing to stop then.
+        /// </summary>
+        private static void KillIfRunning(Process process)
+        {
+            try
+            {
+                process.Kill();
+            }
+            catch (InvalidOperationException)
+            {
+            }
+        }
+
         public Task<string> GetDirectUrl(CancellationToken? cToken = null)
         {
             // Each call replaces the shared completion source, result buffer and process. Running
@@ -114,13 +129,13 @@ namespace MitaTec
             youtubeDlProcess.ErrorDataReceived += new DataReceivedEventHandler(ErrorCallback);
             youtubeDlProcess.Exited += new EventHandler(ExitedCallback);
 
-			// Cancellation cancels the task and kills the process. If the token is already
-			// cancelled, Register runs this callback at once, before Start, and
+			// Cancellation cancels the task and kills the process if it still runs. If the token is
+			// already cancelled, Register runs this callback at once, before Start, and
 			// ThrowIfCancellationRequested then throws to the caller instead of returning a task.
 			cToken?.Register(() =>
 			{
 				processCompletion.TrySetCanceled();
-				youtubeDlProcess.Kill();
+				KillIfRunning(youtubeDlProcess);
 			});
 			cToken?.ThrowIfCancellationRequested();
 
@@ -201,7 +216,7 @@ namespace MitaTec
 			cToken?.Register(() =>
 			{
 				processCompletion.TrySetCanceled();
-				youtubeDlProcess.Kill();
+				KillIfRunning(youtubeDlProcess);
 			});
 			cToken?.ThrowIfCancellationRequested();
 
@@ -282,7 +297,7 @@ namespace MitaTec
 			cToken?.Register(() =>
 			{
 				processCompletion.TrySetCanceled();
-				youtubeDlProcess.Kill();
+				KillIfRunning(youtubeDlProcess);
 			});
 			cToken?.ThrowIfCancellationRequested();
 
@@ -323,7 +338,7 @@ namespace MitaTec
 			cToken?.Register(() =>
 			{
 				processCompletion.TrySetCanceled();
-				youtubeDlProcess.Kill();
+				KillIfRunning(youtubeDlProcess);
 			});
 			cToken?.ThrowIfCancellationRequested();
 
@@ -338,9 +353,8 @@ namespace MitaTec
         }
         public Task<string> GetFileName(CancellationToken? cToken = null)
         {
-            // Unlike the other calls, result is not reset here, so a run that prints nothing
-            // completes with the previous call's last line.
             processCompletion = new TaskCompletionSource<string>();
+            result = "";
 
             youtubeDlProcess = new Process();
             youtubeDlProcess.StartInfo.UseShellExecute = false;
@@ -349,10 +363,53 @@ namespace MitaTec
 
             youtubeDlProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             youtubeDlProcess.StartInfo.FileName = System.IO.Path.Combine(path, "youtube-dl.exe");
-            // The output template produces "title.ext". This call applies no proxy settings.
-            youtubeDlProcess.StartInfo.Arguments = "--get-filename \"" + EscapeArgument(youtubeUrl) + "\" -x -o %(title)s.%(ext)s";
+            String str;
+            if (SettingsWindow.proxy)
+            {
+                str = " --proxy \"";
+
+                if (SettingsWindow.systemProxy)
+                {
+
+                    var uri = new Uri("http://www.youtube.com/");
+                    var proxy = WebRequest.DefaultWebProxy;
+
+                    var proxyURI = proxy.GetProxy(uri);
+                    if (proxyURI.Equals(uri))
+                    {
+                        str = "";
+                    }
+                    else
+                    {
+                        if (SettingsWindow.authentication)
+                        {
+                            str += EscapeArgument(SettingsWindow.login) + ":" + EscapeArgument(SettingsWindow.password) + "@";
+                        }
+                        str += proxyURI.Host + ":" + proxyURI.Port + '\"';
+                    }
+
+                }
+
+                else
+                {
+                    if (SettingsWindow.authentication)
+                    {
+                        str += EscapeArgument(SettingsWindow.login) + ":" + EscapeArgument(SettingsWindow.password) + "@";
+                    }
+                    str += EscapeArgument(SettingsWindow.server) + ":" + EscapeArgument(Convert.ToString(SettingsWindow.port)) + '\"';
+                }
+
+            }
+            else
+            {
+                str = "";
+            }
+            // The output template produces "title.ext". UTF-8 is forced as in GetTitle, since the
+            // name is made from the title.
+            youtubeDlProcess.StartInfo.Arguments = "--encoding UTF-8 --get-filename \"" + EscapeArgument(youtubeUrl) + "\" -x -o %(title)s.%(ext)s" + str;
             youtubeDlProcess.StartInfo.CreateNoWindow = true;
             youtubeDlProcess.EnableRaisingEvents = true;
+			youtubeDlProcess.StartInfo.StandardOutputEncoding = Encoding.UTF8;
 
             youtubeDlProcess.OutputDataReceived += new DataReceivedEventHandler(OutputCallback);
             youtubeDlProcess.ErrorDataReceived += new DataReceivedEventHandler(ErrorCallback);
@@ -363,7 +420,7 @@ namespace MitaTec
 			cToken?.Register(() =>
 			{
 				processCompletion.TrySetCanceled();
-				youtubeDlProcess.Kill();
+				KillIfRunning(youtubeDlProcess);
 			});
 			cToken?.ThrowIfCancellationRequested();
 
@@ -441,12 +498,13 @@ namespace MitaTec
         
         /// <summary>
         /// Completes the task with whatever the last stdout line was, or with an empty string if no
-        /// line arrived. Since it uses TrySetResult, it has no effect after a stderr error or a
+        /// line arrived. Exited can come before the last lines are read; WaitForExit waits for them
+        /// too. Since it uses TrySetResult, it has no effect after a stderr error or a
         /// cancellation has already completed the task.
         /// </summary>
         private void ExitedCallback(object sender, EventArgs e)
         {
-
+            ((Process)sender).WaitForExit();
             processCompletion.TrySetResult(result);
 
         }

@@ -46,9 +46,12 @@ namespace MitaTec.Tests
             string tmpPath = Path.Combine(dir, "Song.tmp");
             File.WriteAllText(tmpPath, "<html>not audio</html>");
             var wrapper = new FFMPEGWrapper(dir, tmpPath);
+            var cancel = new CancellationTokenSource();
 
-            var error = await Assert.ThrowsAsync<Exception>(() => wrapper.Decode("mp3", "256K", ".mp3", null));
+            var error = await Assert.ThrowsAsync<Exception>(() => wrapper.Decode("mp3", "256K", ".mp3", cancel.Token));
             Assert.Contains("Song.tmp", error.Message);
+            // Removing the failed track cancels its token after ffmpeg has exited.
+            cancel.Cancel();
         }
     }
 }

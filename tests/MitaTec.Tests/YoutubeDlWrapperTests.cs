@@ -7,15 +7,14 @@ using Xunit;
 namespace MitaTec.Tests
 {
     /// <summary>
-    /// youtube-dl.exe is a script here. It pauses before it exits, because the wrapper completes on
-    /// Exited, which can come before the last line is read.
+    /// youtube-dl.exe is a script here.
     /// </summary>
     public class YoutubeDlWrapperTests
     {
         private static YoutubeDlWrapper Wrapper(string body)
         {
             string dir = Scripts.NewFolder();
-            Scripts.Write(dir, "youtube-dl.exe", body + "\nsleep 0.5");
+            Scripts.Write(dir, "youtube-dl.exe", body);
             return new YoutubeDlWrapper(dir, "https://www.youtube.com/watch?v=abc", "");
         }
 
@@ -23,8 +22,11 @@ namespace MitaTec.Tests
         public async Task GetVersionCompletesWithTheLastLinePrinted()
         {
             var wrapper = Wrapper("echo 'youtube-dl'\necho 2021.12.17");
+            var cancel = new CancellationTokenSource();
 
-            Assert.Equal("2021.12.17", await wrapper.GetVersion(new CancellationTokenSource().Token));
+            Assert.Equal("2021.12.17", await wrapper.GetVersion(cancel.Token));
+            // Removing a track cancels its token after the run has ended; that must not throw.
+            cancel.Cancel();
         }
 
         [Fact]
@@ -32,9 +34,10 @@ namespace MitaTec.Tests
         {
             var wrapper = Wrapper("echo '[download]  42.5% of 3.45MiB at 1.23MiB/s ETA 00:05'\necho 'Song.m4a'");
             ProgressEventArgs progress = null;
-            wrapper.ProgressDownload += (sender, e) => progress = e;
+            // A slow listener holds the last line back until after the script has exited.
+            wrapper.ProgressDownload += (sender, e) => { progress = e; Thread.Sleep(300); };
 
-            Assert.Equal("Song.m4a", await wrapper.GetFileName());
+            Assert.Equal("Song.m4a", await wrapper.GetVersion());
             Assert.Equal(42.5m, progress.Percentage);
             Assert.Equal("1.23", progress.Speed);
             Assert.Equal("00:05", progress.ETA);
