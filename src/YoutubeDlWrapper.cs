@@ -449,7 +449,7 @@ namespace MitaTec
         private void OutputCallback(object sendingProcess, DataReceivedEventArgs outLine)
         {
             if (outLine.Data != null && !outLine.Data.Equals(""))
-                result = outLine.Data.ToString();
+                result = outLine.Data;
 
             if (string.IsNullOrEmpty(outLine.Data))
                 return;
@@ -460,33 +460,33 @@ namespace MitaTec
             // The first number on a "[download]" line is taken as the percentage and the third as
             // the speed; the second is skipped. A line with a number outside 0 to 100 is dropped
             // entirely, leaving Percentage, Speed and ETA unchanged and raising no progress event.
-            System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex(@"\b\d+([\.,]\d+)?", System.Text.RegularExpressions.RegexOptions.None);
-            if (!regex.IsMatch(outLine.Data))
+            Regex numberRegex = new Regex(@"\b\d+([\.,]\d+)?", RegexOptions.None);
+            if (!numberRegex.IsMatch(outLine.Data))
                 return;
 
-            MatchCollection matchs = Regex.Matches(outLine.Data, @"\b\d+([\.,]\d+)?");
-            if (matchs.Count > 0)
+            MatchCollection matches = Regex.Matches(outLine.Data, @"\b\d+([\.,]\d+)?");
+            if (matches.Count > 0)
             {
                 // Parsed with en-US culture, so "42.5" reads as 42.5 on any system locale. A
                 // comma-decimal value such as "42,5" is read with the comma as a group separator,
                 // giving 425, which then fails the range check.
-                decimal result = Convert.ToDecimal(matchs[0].Value, new CultureInfo("en-US"));
-                if (result > 100 || result < 0)
+                decimal percentage = Convert.ToDecimal(matches[0].Value, new CultureInfo("en-US"));
+                if (percentage > 100 || percentage < 0)
                     return;
-                Percentage = result;
+                Percentage = percentage;
             }
-            if (matchs.Count > 2)
+            if (matches.Count > 2)
             {
                 // Only the numeric part is captured, so a speed shown as "1.23MiB/s" is reported
                 // as "1.23" with no unit.
-                Speed = matchs[2].Value;
+                Speed = matches[2].Value;
             }
 
             // The first h:mm or mm:ss group on the line is taken as the remaining time; when none
             // is present, ETA falls back to "--:--" so listeners always receive a value.
-            System.Text.RegularExpressions.Regex regex2 = new System.Text.RegularExpressions.Regex(@"\b\d+:\d+", System.Text.RegularExpressions.RegexOptions.None);
+            Regex etaRegex = new Regex(@"\b\d+:\d+", RegexOptions.None);
 
-            if (!regex2.IsMatch(outLine.Data))
+            if (!etaRegex.IsMatch(outLine.Data))
                 ETA = "--:--";
             else 
             ETA = Regex.Match(outLine.Data, @"\b\d+:\d+").Value;
