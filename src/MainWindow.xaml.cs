@@ -648,7 +648,7 @@ namespace MitaTec
                     // For an unfinished track, both token sources and the download are cancelled.
                     // Any failure is only logged, so the entry is still removed.
                     track.cTokenSource.Cancel();
-                    track.cTokenSource1?.Cancel();
+                    track.convertTokenSource?.Cancel();
                     track.CancelDownload();
                 }
                 catch (Exception exc)
@@ -713,7 +713,7 @@ namespace MitaTec
                 try
                 {
                     track.cTokenSource.Cancel();
-                    track.cTokenSource1?.Cancel();
+                    track.convertTokenSource?.Cancel();
                     track.CancelDownload();
                 }
                 catch (Exception exc)

@@ -26,7 +26,7 @@ namespace MitaTec
         public YoutubeDlWrapper ydl;
         public CancellationTokenSource cTokenSource;
         public FFMPEGWrapper ffm;
-        public CancellationTokenSource cTokenSource1;
+        public CancellationTokenSource convertTokenSource;
         public IDownloader downloader;
 
         public delegate void ReadyEventHandler();
@@ -118,7 +118,7 @@ namespace MitaTec
                     // Format is the encoder name passed to ffm.Decode together with Quality.
                     Format = "libvo_aacenc";
                     break;
-                case 2: //oog
+                case 2: //ogg
                     Extention = ".ogg";
                     Format = "libvorbis";
                     break;
@@ -270,9 +270,9 @@ namespace MitaTec
         {
            // Must match the .tmp name StartDownload gave the downloader. The raw download is
            // decoded from here and deleted only after Decode succeeds.
-           String aacPath = Path.Combine(Path.GetDirectoryName(ActualPath.Trim()),Path.GetFileNameWithoutExtension(ActualPath.Trim()) + ".tmp");
-            ffm = new FFMPEGWrapper("Resources/", aacPath);
-            cTokenSource1 = new CancellationTokenSource();
+           String tmpPath = Path.Combine(Path.GetDirectoryName(ActualPath.Trim()),Path.GetFileNameWithoutExtension(ActualPath.Trim()) + ".tmp");
+            ffm = new FFMPEGWrapper("Resources/", tmpPath);
+            convertTokenSource = new CancellationTokenSource();
 
             // Conversion progress reuses Completion, which the download left at 100.
             ffm.ProgressDownload += new FFMPEGWrapper.ProgressEventHandler(converter_ProgressDownload);
@@ -280,8 +280,8 @@ namespace MitaTec
 
             try
             {
-                String result = await ffm.Decode(Format, Quality, Extention, cTokenSource1.Token);
-                File.Delete(aacPath);
+                await ffm.Decode(Format, Quality, Extention, convertTokenSource.Token);
+                File.Delete(tmpPath);
                 ShowProgress = Visibility.Collapsed;
                 NotifyPropertyChanged("ShowProgress");
                 ShowNote = Visibility.Hidden;
