@@ -146,7 +146,7 @@ namespace MitaTec
             // are stored as empty strings.
             if (server.Equals(""))
             {
-                System.Uri test = new System.Uri("http://www.youtube.com/");
+                Uri test = new Uri("http://www.youtube.com/");
                 IWebProxy proxy = WebRequest.DefaultWebProxy;
                 Uri result = proxy.GetProxy(test);
 
@@ -443,14 +443,10 @@ namespace MitaTec
 
         public void track_Ready()
         {
-            Dispatcher.Invoke((
-            Action)(
-                () =>
+            Dispatcher.Invoke(() =>
             {
                 NewAudio();
-            }
-            ), null
-            );
+            });
         }
 
         public void NewAudio()
@@ -480,14 +476,10 @@ namespace MitaTec
 
         public void track_Download()
         {
-            Dispatcher.Invoke((
-            Action)(
-                () =>
-                {
-                    onVideoDownloaded();
-                }
-            ), null
-            );
+            Dispatcher.Invoke(() =>
+            {
+                onVideoDownloaded();
+            });
         }
 
         public void onVideoDownloaded(bool really = true)
@@ -677,7 +669,6 @@ namespace MitaTec
                 || track.status == YTTrack.Status.Play
                 || track.status == YTTrack.Status.Pause)
             {
-                var file = track.ActualPath;
                 if (track.status == YTTrack.Status.Play
                     || track.status == YTTrack.Status.Pause)
                 {
@@ -840,9 +831,9 @@ namespace MitaTec
             }
         }
 
-        public string Pause(int T)
+        public string Pause(int milliseconds)
         {
-            System.Threading.Thread.Sleep(T);
+            System.Threading.Thread.Sleep(milliseconds);
             return "result";
         }
 
@@ -1343,7 +1334,7 @@ namespace MitaTec
             ChangeAudioVolume(e.NewValue);
         }
 
-        private void ChangeAudioVolume(double newPosition)
+        private void ChangeAudioVolume(double newVolume)
         {
             System.Console.WriteLine("Volume changed");
             // The volume is applied only while an output exists. Otherwise the slider value is
@@ -1352,7 +1343,7 @@ namespace MitaTec
             {
                 try
                 {
-                    this.volumeStream.Volume = (float)newPosition;
+                    this.volumeStream.Volume = (float)newVolume;
                 }
                 catch (Exception exc)
                 {
