@@ -63,19 +63,24 @@ namespace MitaTec
             });
             cToken?.ThrowIfCancellationRequested();
 
-            ffmpegProcess.Start();
+            lock (this)
+            {
+                ffmpegProcess.Start();
 
-            ffmpegProcess.BeginErrorReadLine();
+                ffmpegProcess.BeginErrorReadLine();
+            }
 
             return processCompletion.Task;
         }
 
         /// <summary>
-        /// Exited can come before the last lines are read; WaitForExit waits for them too.
+        /// Exited can come before the reading has begun, so it waits for the lock that Start and
+        /// BeginErrorReadLine are taken under; WaitForExit then waits for the last lines too.
         /// </summary>
         private void ExitedCallback(object sender, EventArgs e)
         {
-            ffmpegProcess.WaitForExit();
+            lock (this)
+                ffmpegProcess.WaitForExit();
             if (ffmpegProcess.ExitCode == 0)
                 processCompletion.TrySetResult(outputPath);
             else

@@ -139,10 +139,13 @@ namespace MitaTec
 			});
 			cToken?.ThrowIfCancellationRequested();
 
-			youtubeDlProcess.Start();
+            lock (this)
+            {
+                youtubeDlProcess.Start();
 
-            youtubeDlProcess.BeginOutputReadLine();
-            youtubeDlProcess.BeginErrorReadLine();
+                youtubeDlProcess.BeginOutputReadLine();
+                youtubeDlProcess.BeginErrorReadLine();
+            }
 
             return processCompletion.Task;
         }
@@ -220,10 +223,13 @@ namespace MitaTec
 			});
 			cToken?.ThrowIfCancellationRequested();
 
-			youtubeDlProcess.Start();
+            lock (this)
+            {
+                youtubeDlProcess.Start();
 
-            youtubeDlProcess.BeginErrorReadLine();
-            youtubeDlProcess.BeginOutputReadLine();
+                youtubeDlProcess.BeginErrorReadLine();
+                youtubeDlProcess.BeginOutputReadLine();
+            }
 	
 
 
@@ -301,10 +307,13 @@ namespace MitaTec
 			});
 			cToken?.ThrowIfCancellationRequested();
 
-			youtubeDlProcess.Start();
+            lock (this)
+            {
+                youtubeDlProcess.Start();
 
-            youtubeDlProcess.BeginErrorReadLine();
-            youtubeDlProcess.BeginOutputReadLine();
+                youtubeDlProcess.BeginErrorReadLine();
+                youtubeDlProcess.BeginOutputReadLine();
+            }
 
 
 
@@ -342,10 +351,13 @@ namespace MitaTec
 			});
 			cToken?.ThrowIfCancellationRequested();
 
-			youtubeDlProcess.Start();
+            lock (this)
+            {
+                youtubeDlProcess.Start();
 
-            youtubeDlProcess.BeginErrorReadLine();
-            youtubeDlProcess.BeginOutputReadLine();
+                youtubeDlProcess.BeginErrorReadLine();
+                youtubeDlProcess.BeginOutputReadLine();
+            }
 
 
 
@@ -424,10 +436,13 @@ namespace MitaTec
 			});
 			cToken?.ThrowIfCancellationRequested();
 
-			youtubeDlProcess.Start();
+            lock (this)
+            {
+                youtubeDlProcess.Start();
 
-            youtubeDlProcess.BeginOutputReadLine();
-            youtubeDlProcess.BeginErrorReadLine();
+                youtubeDlProcess.BeginOutputReadLine();
+                youtubeDlProcess.BeginErrorReadLine();
+            }
 
 
 
@@ -498,13 +513,15 @@ namespace MitaTec
         
         /// <summary>
         /// Completes the task with whatever the last stdout line was, or with an empty string if no
-        /// line arrived. Exited can come before the last lines are read; WaitForExit waits for them
-        /// too. Since it uses TrySetResult, it has no effect after a stderr error or a
+        /// line arrived. Exited can come before the reading has begun, so it waits for the lock
+        /// that Start and the Begin calls are taken under; WaitForExit then waits for the last
+        /// lines too. Since it uses TrySetResult, it has no effect after a stderr error or a
         /// cancellation has already completed the task.
         /// </summary>
         private void ExitedCallback(object sender, EventArgs e)
         {
-            ((Process)sender).WaitForExit();
+            lock (this)
+                ((Process)sender).WaitForExit();
             processCompletion.TrySetResult(result);
 
         }
